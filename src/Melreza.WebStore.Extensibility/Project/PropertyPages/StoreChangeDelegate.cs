@@ -1,0 +1,8 @@
+#region Using directives
+
+#endregion
+
+namespace Melreza.WebStore.Extensibility.Project.PropertyPages
+{
+	public delegate void StoreChangedDelegate();
+}

@@ -213,7 +213,7 @@ namespace Melreza.WebStore.Extensibility
                     requestedInformation |= enum_MODULE_INFO_FIELDS.MIF_URLSYMBOLLOCATION;
                     requestedInformation |= enum_MODULE_INFO_FIELDS.MIF_VERSION;
 
-                    ErrorHandler.ThrowOnFailure(debugModule.GetInfo((uint)requestedInformation, moduleInformation));
+                    ErrorHandler.ThrowOnFailure(debugModule.GetInfo(requestedInformation, moduleInformation));
                     MODULE_INFO info = moduleInformation[0];
                     if(IsPossibleAssemblyMatch(info.m_bstrUrl) && string.IsNullOrEmpty(info.m_bstrUrlSymbolLocation))
                     {

@@ -83,7 +83,7 @@ namespace Melreza.WebStore.Extensibility
         protected override int GetProperty(uint itemId, int propId, out object property)
         {
             // Ensure our own property always comes first in pages list
-            if ((__VSHPROPID)propId == __VSHPROPID.VSHPROPID_PropertyPagesCLSIDList)
+            if ((__VSHPROPID2)propId == __VSHPROPID2.VSHPROPID_PropertyPagesCLSIDList)
             {
                 ErrorHandler.ThrowOnFailure(base.GetProperty(itemId, propId, out property));
                     property = this.ModifyCLSIDList((string)property, (guids) =>
@@ -93,7 +93,7 @@ namespace Melreza.WebStore.Extensibility
                         guids.Remove(GuidList.guid_BuildEventsPropertyPage);
                     }
 
-                    guids.Add(typeof(MelrezaPropertyPage).GUID);
+                    guids.Insert(0, typeof(MelrezaPropertyPage).GUID);
                 });
 
                 return VSConstants.S_OK;

@@ -93,8 +93,19 @@ namespace Melreza.WebStore.Extensibility
         {
             KeyValuePair<string, string>[] edits = _editedProperties.ToArray();
             _editedProperties.Clear();
-            foreach (KeyValuePair<string, string> edit in edits)
-                _propertyStore.Persist(edit.Key, edit.Value);
+            // The store tells of each persisted edit; the view refreshes once, after the last one.
+            _propertyStore.StoreChanged -= this.OnStoreChanged;
+            try
+            {
+                foreach (KeyValuePair<string, string> edit in edits)
+                    _propertyStore.Persist(edit.Key, edit.Value);
+            }
+            finally
+            {
+                _propertyStore.StoreChanged += this.OnStoreChanged;
+            }
+            if (edits.Length > 0)
+                this.OnStoreChanged();
             return VSConstants.S_OK;
         }
 

@@ -69,13 +69,7 @@ namespace VisualStudioHost
             string fragment;
             persist.Save(ref flavor, (uint)_PersistStorageType.PST_PROJECT_FILE, out fragment, 1);
 
-            ProjectExtensionsElement extensions = this.MSBuildProject.Xml.Children.OfType<ProjectExtensionsElement>().FirstOrDefault();
-            if (extensions == null)
-            {
-                extensions = this.MSBuildProject.Xml.CreateProjectExtensionsElement();
-                this.MSBuildProject.Xml.AppendChild(extensions);
-            }
-            XElement visualStudio = XElement.Parse("<VisualStudio>" + extensions["VisualStudio"] + "</VisualStudio>");
+            XElement visualStudio = this.ReadVisualStudio();
             XElement flavorProperties = FindFlavorProperties(visualStudio);
             if (flavorProperties == null)
             {
@@ -83,6 +77,12 @@ namespace VisualStudioHost
                 visualStudio.Add(flavorProperties);
             }
             flavorProperties.ReplaceNodes(XElement.Parse("<root>" + fragment + "</root>").Nodes());
+            ProjectExtensionsElement extensions = this.FindExtensions();
+            if (extensions == null)
+            {
+                extensions = this.MSBuildProject.Xml.CreateProjectExtensionsElement();
+                this.MSBuildProject.Xml.AppendChild(extensions);
+            }
             extensions["VisualStudio"] = string.Concat(visualStudio.Nodes());
             this.MSBuildProject.Save();
             return true;
@@ -90,9 +90,22 @@ namespace VisualStudioHost
 
         private string ReadFragment()
         {
-            ProjectExtensionsElement extensions = this.MSBuildProject.Xml.Children.OfType<ProjectExtensionsElement>().FirstOrDefault();
-            XElement flavorProperties = extensions == null ? null : FindFlavorProperties(XElement.Parse("<VisualStudio>" + extensions["VisualStudio"] + "</VisualStudio>"));
+            XElement flavorProperties = FindFlavorProperties(this.ReadVisualStudio());
             return flavorProperties == null ? string.Empty : string.Concat(flavorProperties.Nodes());
+        }
+
+        /// <summary>
+        /// The content of ProjectExtensions/VisualStudio, empty where the project file has none.
+        /// </summary>
+        private XElement ReadVisualStudio()
+        {
+            ProjectExtensionsElement extensions = this.FindExtensions();
+            return XElement.Parse("<VisualStudio>" + (extensions == null ? string.Empty : extensions["VisualStudio"]) + "</VisualStudio>");
+        }
+
+        private ProjectExtensionsElement FindExtensions()
+        {
+            return this.MSBuildProject.Xml.Children.OfType<ProjectExtensionsElement>().FirstOrDefault();
         }
 
         private static XElement FindFlavorProperties(XElement visualStudio)

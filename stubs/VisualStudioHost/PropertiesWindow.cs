@@ -38,7 +38,7 @@ namespace VisualStudioHost
             this.CancelButton = cancel;
 
             Type pageType = project.GetType().GetCustomAttributes(typeof(ProvideObjectAttribute), true).Cast<ProvideObjectAttribute>()
-                .Select(attribute => attribute.ObjectType).Single(type => type.GUID == pageIds.First(id => id == type.GUID));
+                .Select(attribute => attribute.ObjectType).Single(type => pageIds.Contains(type.GUID));
             this.Page = (IPropertyPage)Activator.CreateInstance(pageType);
             this.Page.SetPageSite(this);
             this.Page.SetObjects(1, new object[] { this });

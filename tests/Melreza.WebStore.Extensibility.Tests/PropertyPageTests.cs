@@ -1,5 +1,9 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -38,6 +42,15 @@ namespace Melreza.WebStore.Extensibility.Tests
                 Assert.Equal("SampleExtension", Find<TextBox>(window, "tbxName").Text);
                 Assert.Equal(VSConstants.S_FALSE, window.Page.IsPageDirty());
 
+                deployTimeout.Text = "99999999999";
+                deployTimeout.Text = "12a";
+                Assert.Equal("12a", deployTimeout.Text);
+                KeyPressEventArgs backspace = new KeyPressEventArgs('\b'), letter = new KeyPressEventArgs('a');
+                MethodInfo onKeyPress = typeof(Control).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance);
+                onKeyPress.Invoke(deployTimeout, new object[] { backspace });
+                onKeyPress.Invoke(deployTimeout, new object[] { letter });
+                Assert.Equal('\b', backspace.KeyChar);
+                Assert.Equal('\0', letter.KeyChar);
                 deployTimeout.Text = "12345";
                 sellers.SelectedValue = TestProject.Globex;
                 Find<CheckBox>(window, "cbxIsPlatformExtension").Checked = true;
@@ -54,8 +67,16 @@ namespace Melreza.WebStore.Extensibility.Tests
         [Fact]
         public async Task ExtendedMetadataRoundTrips()
         {
+            string icon;
+            using (Bitmap bitmap = new Bitmap(2, 2))
+            using (MemoryStream png = new MemoryStream())
+            {
+                bitmap.Save(png, ImageFormat.Png);
+                icon = Convert.ToBase64String(png.ToArray());
+            }
             string saved = await RoundTrip("<x:Package.ExtendedMetadata xmlns:x=\"http://schemas.melreza.org/Extensions/1.0/\"><x:Description>Sample</x:Description>"
-                + "<x:Publisher>Melreza</x:Publisher><x:PublisherUri>http://publisher.example/</x:PublisherUri><x:HelpUri>help</x:HelpUri></x:Package.ExtendedMetadata>");
+                + "<x:Publisher>Melreza</x:Publisher><x:PublisherUri>http://publisher.example/</x:PublisherUri><x:HelpUri>help</x:HelpUri><x:Icon>" + icon + "</x:Icon></x:Package.ExtendedMetadata>");
+            Assert.Contains("<x:Icon>", saved);
             Assert.Contains("<x:Description>Sample</x:Description>", saved);
             Assert.Contains("<x:Publisher>Melreza</x:Publisher>", saved);
             Assert.Contains("<x:PublisherUri>http://publisher.example/</x:PublisherUri>", saved);
@@ -64,6 +85,7 @@ namespace Melreza.WebStore.Extensibility.Tests
 
             string empty = await RoundTrip(string.Empty);
             Assert.Contains("<x:Description></x:Description>", empty);
+            Assert.Contains("<x:Icon i:nil=\"true\" />", empty);
             Assert.Equal(empty, await RoundTrip(empty));
         }
 

@@ -138,18 +138,19 @@ namespace Melreza.WebStore.Extensibility.Project
 
         private void tbxDeployTimeout_KeyPress(object sender, KeyPressEventArgs e)
         {
-            if (!char.IsDigit(e.KeyChar))
+            if (!char.IsDigit(e.KeyChar) && e.KeyChar != '\b')
                 e.KeyChar = char.MinValue;
         }
 
         private void tbxDeployTimeout_TextChanged(object sender, EventArgs e)
         {
-            if (string.IsNullOrEmpty(this.tbxDeployTimeout.Text))
+            uint deployTimeout;
+            if (string.IsNullOrEmpty(this.tbxDeployTimeout.Text) || !uint.TryParse(this.tbxDeployTimeout.Text, NumberStyles.AllowThousands, (IFormatProvider)CultureInfo.CurrentCulture, out deployTimeout))
                 return;
             int selectionStart = this.tbxDeployTimeout.SelectionStart;
             int textLength = this.tbxDeployTimeout.TextLength;
             char ch = this.tbxDeployTimeout.SelectionStart > 0 ? this.tbxDeployTimeout.Text[selectionStart - 1] : char.MinValue;
-            this.tbxDeployTimeout.Text = uint.Parse(this.tbxDeployTimeout.Text, NumberStyles.AllowThousands).ToString("N0");
+            this.tbxDeployTimeout.Text = deployTimeout.ToString("N0");
             this.tbxDeployTimeout.Modified = true;
             if (selectionStart == textLength)
                 this.tbxDeployTimeout.SelectionStart = this.tbxDeployTimeout.TextLength;

@@ -27,6 +27,8 @@ namespace Melreza.WebStore.Extensibility.Project.PropertyPages
 
 		private ExtendedMetadata _extendedMetadata;
 
+		private readonly Image _noExtensionIcon = Resources.NoExtension;
+
 		private IContainer components;
 
 		private System.Windows.Forms.Label lblDescription;
@@ -164,7 +166,7 @@ namespace Melreza.WebStore.Extensibility.Project.PropertyPages
 				publisherUri = new Uri(this.tbPublisherUri.Text);
 			this._extendedMetadata.PublisherUri = publisherUri;
 			string icon = null;
-			if (this.pbIcon.Image != Resources.NoExtension)
+			if (this.pbIcon.Image != this._noExtensionIcon)
 				icon = ImageToBase64(this.pbIcon.Image, System.Drawing.Imaging.ImageFormat.Png);
 			this._extendedMetadata.Base64Icon = icon;
 			return this.SerializeExtendedMetadata();
@@ -174,7 +176,7 @@ namespace Melreza.WebStore.Extensibility.Project.PropertyPages
 		{
 			this.DeserializeExtendedMetadata(propertyValue);
 			this.pbIcon.Image = _extendedMetadata.Base64Icon != null ?
-				(Image)this.Base64ToImage(_extendedMetadata.Base64Icon) : Resources.NoExtension;
+				(Image)this.Base64ToImage(_extendedMetadata.Base64Icon) : this._noExtensionIcon;
 			this.tbDescription.Text = _extendedMetadata.Description;
 			this.tbHelpUri.Text = _extendedMetadata.HelpUri != null ?
 				_extendedMetadata.HelpUri.ToString() : string.Empty;
@@ -298,7 +300,7 @@ namespace Melreza.WebStore.Extensibility.Project.PropertyPages
             // 
             // pbIcon
             // 
-            this.pbIcon.Image = global::Melreza.WebStore.Extensibility.Properties.Resources.NoExtension;
+            this.pbIcon.Image = this._noExtensionIcon;
             resources.ApplyResources(this.pbIcon, "pbIcon");
             this.pbIcon.Name = "pbIcon";
             this.pbIcon.TabStop = false;

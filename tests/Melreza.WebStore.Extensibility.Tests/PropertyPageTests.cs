@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -68,12 +67,9 @@ namespace Melreza.WebStore.Extensibility.Tests
         public async Task ExtendedMetadataRoundTrips()
         {
             string icon;
+            using (UCExtendedMetadata control = new UCExtendedMetadata())
             using (Bitmap bitmap = new Bitmap(2, 2))
-            using (MemoryStream png = new MemoryStream())
-            {
-                bitmap.Save(png, ImageFormat.Png);
-                icon = Convert.ToBase64String(png.ToArray());
-            }
+                icon = control.ImageToBase64(bitmap, ImageFormat.Png);
             string saved = await RoundTrip("<x:Package.ExtendedMetadata xmlns:x=\"http://schemas.melreza.org/Extensions/1.0/\"><x:Description>Sample</x:Description>"
                 + "<x:Publisher>Melreza</x:Publisher><x:PublisherUri>http://publisher.example/</x:PublisherUri><x:HelpUri>help</x:HelpUri><x:Icon>" + icon + "</x:Icon></x:Package.ExtendedMetadata>");
             Assert.Contains("<x:Icon>", saved);

@@ -145,7 +145,7 @@ namespace Melreza.WebStore.Extensibility.Project
         private void tbxDeployTimeout_TextChanged(object sender, EventArgs e)
         {
             uint deployTimeout;
-            if (string.IsNullOrEmpty(this.tbxDeployTimeout.Text) || !uint.TryParse(this.tbxDeployTimeout.Text, NumberStyles.AllowThousands, (IFormatProvider)CultureInfo.CurrentCulture, out deployTimeout))
+            if (!uint.TryParse(this.tbxDeployTimeout.Text, NumberStyles.AllowThousands, (IFormatProvider)CultureInfo.CurrentCulture, out deployTimeout))
                 return;
             int selectionStart = this.tbxDeployTimeout.SelectionStart;
             int textLength = this.tbxDeployTimeout.TextLength;

@@ -73,13 +73,13 @@ namespace Melreza.WebStore.Extensibility.Project
         {
             if (Uri.IsWellFormedUriString(this.tbxServicesPath.Text, UriKind.Absolute))
             {
-                this.pbServicesPathValidity.Image = (Image)Resources.DisabledTick;
+                this.pbServicesPathValidity.Image = Resources.DisabledTick;
                 this.btnReloadSeller.Enabled = true;
                 this.btnTestServicePath.Enabled = true;
             }
             else
             {
-                this.pbServicesPathValidity.Image = (Image)Resources.Cross;
+                this.pbServicesPathValidity.Image = Resources.Cross;
                 this.btnReloadSeller.Enabled = false;
                 this.btnTestServicePath.Enabled = false;
             }
@@ -145,7 +145,7 @@ namespace Melreza.WebStore.Extensibility.Project
         private void tbxDeployTimeout_TextChanged(object sender, EventArgs e)
         {
             uint deployTimeout;
-            if (!uint.TryParse(this.tbxDeployTimeout.Text, NumberStyles.AllowThousands, (IFormatProvider)CultureInfo.CurrentCulture, out deployTimeout))
+            if (!uint.TryParse(this.tbxDeployTimeout.Text, NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out deployTimeout))
                 return;
             int selectionStart = this.tbxDeployTimeout.SelectionStart;
             int textLength = this.tbxDeployTimeout.TextLength;
@@ -156,7 +156,7 @@ namespace Melreza.WebStore.Extensibility.Project
                 this.tbxDeployTimeout.SelectionStart = this.tbxDeployTimeout.TextLength;
             else if (textLength != this.tbxDeployTimeout.TextLength)
             {
-                if ((this.tbxDeployTimeout.SelectionStart > 0 ? (int)this.tbxDeployTimeout.Text[selectionStart - 1] : 0) != (int)ch)
+                if ((this.tbxDeployTimeout.SelectionStart > 0 ? this.tbxDeployTimeout.Text[selectionStart - 1] : char.MinValue) != ch)
                 {
                     if (textLength < this.tbxDeployTimeout.TextLength)
                         this.tbxDeployTimeout.SelectionStart = selectionStart + 1;
@@ -197,7 +197,7 @@ namespace Melreza.WebStore.Extensibility.Project
             if (control == this.tbxDeployTimeout)
             {
                 uint result;
-                return !uint.TryParse(this.tbxDeployTimeout.Text, NumberStyles.AllowThousands, (IFormatProvider)CultureInfo.CurrentCulture, out result) ? string.Empty : result.ToString((IFormatProvider)CultureInfo.InvariantCulture);
+                return !uint.TryParse(this.tbxDeployTimeout.Text, NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out result) ? string.Empty : result.ToString(CultureInfo.InvariantCulture);
             }
             return base.GetControlValue(control);
         }
@@ -240,7 +240,7 @@ namespace Melreza.WebStore.Extensibility.Project
                 this.pbReloadSellerStatus.Enabled = false;
                 this.pbServicesPathValidity.Enabled = false;
                 this.tbxServicesPath.Enabled = false;
-                this.pbReloadSellerStatus.Image = (Image)Resources.Loader;
+                this.pbReloadSellerStatus.Image = Resources.Loader;
                 this.Cursor = Cursors.WaitCursor;
                 this.cbxSellerId.DataSource = null;
                 this.cbxSellerId.Enabled = false;
@@ -255,15 +255,15 @@ namespace Melreza.WebStore.Extensibility.Project
                         sellersAsync = await ((WebStoreContext<ICatalogServiceClient>)context).AdministrationClient.GetSellersAsync();
                         this.cbxSellerId.DisplayMember = (((Expression<Func<Seller, string>>)(s => s.Code)).Body as MemberExpression).Member.Name;
                         this.cbxSellerId.ValueMember = (((Expression<Func<Seller, Guid>>)(s => s.SellerId)).Body as MemberExpression).Member.Name;
-                        this.cbxSellerId.DataSource = (object)sellersAsync;
+                        this.cbxSellerId.DataSource = sellersAsync;
                         this.cbxSellerId.Enabled = true;
                     }
-                    this.pbServicesPathValidity.Image = (Image)Resources.Tick;
+                    this.pbServicesPathValidity.Image = Resources.Tick;
                 }
             }
             catch
             {
-                this.pbServicesPathValidity.Image = (Image)Resources.Cross;
+                this.pbServicesPathValidity.Image = Resources.Cross;
             }
             finally
             {
@@ -272,7 +272,7 @@ namespace Melreza.WebStore.Extensibility.Project
                 this.pbReloadSellerStatus.Enabled = true;
                 this.pbServicesPathValidity.Enabled = true;
                 this.tbxServicesPath.Enabled = true;
-                this.pbReloadSellerStatus.Image = (Image)Resources.reload;
+                this.pbReloadSellerStatus.Image = Resources.reload;
                 this.Cursor = Cursors.Default;
             }
         }
@@ -286,10 +286,10 @@ namespace Melreza.WebStore.Extensibility.Project
                 this.pbReloadSellerStatus.Enabled = false;
                 this.pbServicesPathValidity.Enabled = false;
                 this.tbxServicesPath.Enabled = false;
-                this.pbServicesPathValidity.Image = (Image)Resources.Loader;
+                this.pbServicesPathValidity.Image = Resources.Loader;
                 this.Cursor = Cursors.WaitCursor;
                 await DeploymentHandler.PingServicesPath(new Uri(this.tbxServicesPath.Text));
-                this.pbServicesPathValidity.Image = (Image)Resources.Tick;
+                this.pbServicesPathValidity.Image = Resources.Tick;
                 await this.RefreshSellersAsync();
                 this.btnTestServicePath.Enabled = true;
                 this.pbReloadSellerStatus.Enabled = true;
@@ -298,7 +298,7 @@ namespace Melreza.WebStore.Extensibility.Project
             {
                 this.btnReloadSeller.Enabled = false;
                 this.pbReloadSellerStatus.Enabled = false;
-                this.pbServicesPathValidity.Image = (Image)Resources.Cross;
+                this.pbServicesPathValidity.Image = Resources.Cross;
                 MessageBox.Show(ex.ToString(), "Invalid services path", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
             finally
@@ -319,7 +319,7 @@ namespace Melreza.WebStore.Extensibility.Project
 
         private void InitializeComponent()
         {
-            this.components = (IContainer)new System.ComponentModel.Container();
+            this.components = new System.ComponentModel.Container();
             System.ComponentModel.ComponentResourceManager componentResourceManager = new System.ComponentModel.ComponentResourceManager(typeof(MelrezaPropertyPageView));
             this.lblServicesPath = new Label();
             this.btnTestServicePath = new Button();
@@ -344,79 +344,79 @@ namespace Melreza.WebStore.Extensibility.Project
             ((ISupportInitialize)this.pbReloadSellerStatus).BeginInit();
             this.pnlDeployTimeout.SuspendLayout();
             this.SuspendLayout();
-            componentResourceManager.ApplyResources((object)this.lblServicesPath, "lblServicesPath");
+            componentResourceManager.ApplyResources(this.lblServicesPath, "lblServicesPath");
             this.lblServicesPath.Name = "lblServicesPath";
-            componentResourceManager.ApplyResources((object)this.btnTestServicePath, "btnTestServicePath");
+            componentResourceManager.ApplyResources(this.btnTestServicePath, "btnTestServicePath");
             this.btnTestServicePath.Name = "btnTestServicePath";
             this.btnTestServicePath.UseVisualStyleBackColor = true;
             this.btnTestServicePath.Click += new EventHandler(this.btnTestServicePath_Click);
-            componentResourceManager.ApplyResources((object)this.tbxServicesPath, "tbxServicesPath");
+            componentResourceManager.ApplyResources(this.tbxServicesPath, "tbxServicesPath");
             this.tbxServicesPath.Name = "tbxServicesPath";
             this.tbxServicesPath.TextChanged += new EventHandler(this.tbxServicesPath_TextChanged);
-            this.pbServicesPathValidity.Image = (Image)Resources.DisabledTick;
-            componentResourceManager.ApplyResources((object)this.pbServicesPathValidity, "pbServicesPathValidity");
+            this.pbServicesPathValidity.Image = Resources.DisabledTick;
+            componentResourceManager.ApplyResources(this.pbServicesPathValidity, "pbServicesPathValidity");
             this.pbServicesPathValidity.Name = "pbServicesPathValidity";
             this.pbServicesPathValidity.TabStop = false;
             this.pbServicesPathValidity.Click += new EventHandler(this.pbServicesPathValidity_Click);
-            componentResourceManager.ApplyResources((object)this.lblDeployTimeout, "lblDeployTimeout");
+            componentResourceManager.ApplyResources(this.lblDeployTimeout, "lblDeployTimeout");
             this.lblDeployTimeout.Name = "lblDeployTimeout";
-            componentResourceManager.ApplyResources((object)this.tbxDeployTimeout, "tbxDeployTimeout");
+            componentResourceManager.ApplyResources(this.tbxDeployTimeout, "tbxDeployTimeout");
             this.tbxDeployTimeout.Name = "tbxDeployTimeout";
             this.tbxDeployTimeout.TextChanged += new EventHandler(this.tbxDeployTimeout_TextChanged);
             this.tbxDeployTimeout.KeyPress += new KeyPressEventHandler(this.tbxDeployTimeout_KeyPress);
-            componentResourceManager.ApplyResources((object)this.lblSellerId, "lblSellerId");
+            componentResourceManager.ApplyResources(this.lblSellerId, "lblSellerId");
             this.lblSellerId.Name = "lblSellerId";
-            componentResourceManager.ApplyResources((object)this.lblIsPlatformExtension, "lblIsPlatformExtension");
+            componentResourceManager.ApplyResources(this.lblIsPlatformExtension, "lblIsPlatformExtension");
             this.lblIsPlatformExtension.Name = "lblIsPlatformExtension";
-            componentResourceManager.ApplyResources((object)this.cbxIsPlatformExtension, "cbxIsPlatformExtension");
+            componentResourceManager.ApplyResources(this.cbxIsPlatformExtension, "cbxIsPlatformExtension");
             this.cbxIsPlatformExtension.Name = "cbxIsPlatformExtension";
             this.cbxIsPlatformExtension.UseVisualStyleBackColor = true;
             this.cbxIsPlatformExtension.CheckedChanged += new EventHandler(this.cbxIsPlatformExtension_CheckedChanged);
-            this.pnlSellerId.Controls.Add((Control)this.pbReloadSellerStatus);
-            this.pnlSellerId.Controls.Add((Control)this.btnReloadSeller);
-            this.pnlSellerId.Controls.Add((Control)this.cbxSellerId);
-            this.pnlSellerId.Controls.Add((Control)this.lblSellerId);
-            componentResourceManager.ApplyResources((object)this.pnlSellerId, "pnlSellerId");
+            this.pnlSellerId.Controls.Add(this.pbReloadSellerStatus);
+            this.pnlSellerId.Controls.Add(this.btnReloadSeller);
+            this.pnlSellerId.Controls.Add(this.cbxSellerId);
+            this.pnlSellerId.Controls.Add(this.lblSellerId);
+            componentResourceManager.ApplyResources(this.pnlSellerId, "pnlSellerId");
             this.pnlSellerId.Name = "pnlSellerId";
-            this.pbReloadSellerStatus.Image = (Image)Resources.reload;
-            componentResourceManager.ApplyResources((object)this.pbReloadSellerStatus, "pbReloadSellerStatus");
+            this.pbReloadSellerStatus.Image = Resources.reload;
+            componentResourceManager.ApplyResources(this.pbReloadSellerStatus, "pbReloadSellerStatus");
             this.pbReloadSellerStatus.Name = "pbReloadSellerStatus";
             this.pbReloadSellerStatus.TabStop = false;
             this.pbReloadSellerStatus.Click += new EventHandler(this.pbReloadSellerStatus_Click);
-            componentResourceManager.ApplyResources((object)this.btnReloadSeller, "btnReloadSeller");
+            componentResourceManager.ApplyResources(this.btnReloadSeller, "btnReloadSeller");
             this.btnReloadSeller.Name = "btnReloadSeller";
             this.btnReloadSeller.UseVisualStyleBackColor = true;
             this.btnReloadSeller.Click += new EventHandler(this.btnReloadSeller_Click);
             this.cbxSellerId.FormattingEnabled = true;
-            componentResourceManager.ApplyResources((object)this.cbxSellerId, "cbxSellerId");
+            componentResourceManager.ApplyResources(this.cbxSellerId, "cbxSellerId");
             this.cbxSellerId.Name = "cbxSellerId";
-            componentResourceManager.ApplyResources((object)this.ucExtendedMetadata, "ucExtendedMetadata");
+            componentResourceManager.ApplyResources(this.ucExtendedMetadata, "ucExtendedMetadata");
             this.ucExtendedMetadata.Name = "ucExtendedMetadata";
-            componentResourceManager.ApplyResources((object)this.tbxName, "tbxName");
+            componentResourceManager.ApplyResources(this.tbxName, "tbxName");
             this.tbxName.Name = "tbxName";
             this.tbxName.ReadOnly = true;
-            this.toolTipName.SetToolTip((Control)this.tbxName, componentResourceManager.GetString("tbxName.ToolTip"));
-            componentResourceManager.ApplyResources((object)this.lblName, "lblName");
+            this.toolTipName.SetToolTip(this.tbxName, componentResourceManager.GetString("tbxName.ToolTip"));
+            componentResourceManager.ApplyResources(this.lblName, "lblName");
             this.lblName.Name = "lblName";
             this.toolTipName.IsBalloon = true;
             this.toolTipName.ToolTipIcon = ToolTipIcon.Info;
-            this.pnlDeployTimeout.Controls.Add((Control)this.lblDeployTimeout);
-            this.pnlDeployTimeout.Controls.Add((Control)this.tbxDeployTimeout);
-            componentResourceManager.ApplyResources((object)this.pnlDeployTimeout, "pnlDeployTimeout");
+            this.pnlDeployTimeout.Controls.Add(this.lblDeployTimeout);
+            this.pnlDeployTimeout.Controls.Add(this.tbxDeployTimeout);
+            componentResourceManager.ApplyResources(this.pnlDeployTimeout, "pnlDeployTimeout");
             this.pnlDeployTimeout.Name = "pnlDeployTimeout";
-            componentResourceManager.ApplyResources((object)this, "$this");
+            componentResourceManager.ApplyResources(this, "$this");
             this.AutoScaleMode = AutoScaleMode.Font;
-            this.Controls.Add((Control)this.pnlDeployTimeout);
-            this.Controls.Add((Control)this.tbxName);
-            this.Controls.Add((Control)this.lblName);
-            this.Controls.Add((Control)this.ucExtendedMetadata);
-            this.Controls.Add((Control)this.pnlSellerId);
-            this.Controls.Add((Control)this.cbxIsPlatformExtension);
-            this.Controls.Add((Control)this.lblIsPlatformExtension);
-            this.Controls.Add((Control)this.lblServicesPath);
-            this.Controls.Add((Control)this.tbxServicesPath);
-            this.Controls.Add((Control)this.pbServicesPathValidity);
-            this.Controls.Add((Control)this.btnTestServicePath);
+            this.Controls.Add(this.pnlDeployTimeout);
+            this.Controls.Add(this.tbxName);
+            this.Controls.Add(this.lblName);
+            this.Controls.Add(this.ucExtendedMetadata);
+            this.Controls.Add(this.pnlSellerId);
+            this.Controls.Add(this.cbxIsPlatformExtension);
+            this.Controls.Add(this.lblIsPlatformExtension);
+            this.Controls.Add(this.lblServicesPath);
+            this.Controls.Add(this.tbxServicesPath);
+            this.Controls.Add(this.pbServicesPathValidity);
+            this.Controls.Add(this.btnTestServicePath);
             this.Name = "MelrezaPropertyPageView";
             this.Load += new EventHandler(this.PropertyPageView_Load);
             ((ISupportInitialize)this.pbServicesPathValidity).EndInit();

@@ -14,16 +14,16 @@ namespace Melreza.WebStore.Extensibility.Project.PropertyPages
 
         public void Initialize(object[] dataObjects)
         {
-            this._propertyPageProjectConfiguration = (IPropertyPageProjectConfiguration)null;
+            this._propertyPageProjectConfiguration = null;
             foreach (object dataObject in dataObjects)
             {
                 if (dataObject is IVsBrowseObject)
                 {
                     IVsBrowseObject vsBrowseObject = dataObject as IVsBrowseObject;
-                    IVsHierarchy hierarchy = (IVsHierarchy)null;
+                    IVsHierarchy hierarchy = null;
                     uint itemid = 0;
                     vsBrowseObject.GetProjectItem(out hierarchy, out itemid);
-                    Microsoft.VisualStudio.OLE.Interop.IServiceProvider site = (Microsoft.VisualStudio.OLE.Interop.IServiceProvider)null;
+                    Microsoft.VisualStudio.OLE.Interop.IServiceProvider site = null;
                     hierarchy.GetSite(out site);
                     this._propertyPageProjectConfiguration = site.GetService<IPropertyPageProjectConfiguration>();
                 }
@@ -43,7 +43,7 @@ namespace Melreza.WebStore.Extensibility.Project.PropertyPages
 
         public string PropertyValue(string propertyName)
         {
-            string str = (string)null;
+            string str = null;
             if (this._propertyPageProjectConfiguration != null)
                 str = this._propertyPageProjectConfiguration[propertyName];
             return str;
@@ -52,7 +52,7 @@ namespace Melreza.WebStore.Extensibility.Project.PropertyPages
         public void Dispose()
         {
             this.Dispose(true);
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
 
         protected virtual void Dispose(bool disposing)
@@ -60,7 +60,7 @@ namespace Melreza.WebStore.Extensibility.Project.PropertyPages
             if (this.disposed)
                 return;
             if (disposing)
-                this._propertyPageProjectConfiguration = (IPropertyPageProjectConfiguration)null;
+                this._propertyPageProjectConfiguration = null;
             this.disposed = true;
         }
     }

@@ -176,7 +176,7 @@ namespace Melreza.WebStore.Extensibility.Project.PropertyPages
 		{
 			this.DeserializeExtendedMetadata(propertyValue);
 			this.pbIcon.Image = _extendedMetadata.Base64Icon != null ?
-				(Image)this.Base64ToImage(_extendedMetadata.Base64Icon) : this._noExtensionIcon;
+				this.Base64ToImage(_extendedMetadata.Base64Icon) : this._noExtensionIcon;
 			this.tbDescription.Text = _extendedMetadata.Description;
 			this.tbHelpUri.Text = _extendedMetadata.HelpUri != null ?
 				_extendedMetadata.HelpUri.ToString() : string.Empty;

@@ -259,7 +259,7 @@ namespace Melreza.WebStore.Extensibility
             VsDebugTargetInfo2 info = new VsDebugTargetInfo2();
             info.dwProcessId = (uint)process.Id;
             info.cbSize = (uint)Marshal.SizeOf(info);
-            info.dlo = (uint)0;
+            info.dlo = (uint)DEBUG_LAUNCH_OPERATION.DLO_AlreadyRunning;
             info.LaunchFlags = launchFlags;
             info.bstrExe = string.Empty;
 

@@ -144,7 +144,7 @@ namespace Melreza.WebStore.Extensibility
                 if (_configurationPropertiesHandler.IsFlavorPropertiesDirty)
                     pfDirty |= 1;
             }
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int Load(ref Guid guidFlavor, uint storage, string pszXMLFragment)

@@ -80,18 +80,18 @@ namespace Melreza.WebStore.Extensibility.Project.PropertyPages
 			{
 				if (this.Disposing || this.IsDisposed)
 					return;
-				timer.Change(Timeout.InfiniteTimeSpan, TimeSpan.FromMilliseconds(-1));
+				timer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
 				this.TextBox_TextChanged(textBox, EventArgs.Empty);
 			};
 			textBox.TextChanged += (object sender, EventArgs e) =>
 			{
 				if (this.Disposing || this.IsDisposed)
 					return;
-				timer.Change(TimeSpan.FromSeconds(1), TimeSpan.FromMilliseconds(-1));
+				timer.Change(TimeSpan.FromSeconds(1), Timeout.InfiniteTimeSpan);
 			};
 			this.Disposed += (object sender, EventArgs e) =>
 			{
-				timer.Change(Timeout.InfiniteTimeSpan, TimeSpan.FromMilliseconds(-1));
+				timer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
 				timer.Dispose();
 			};
 		}

@@ -57,8 +57,8 @@ namespace Melreza.WebStore.Extensibility.Project
             }
         }
 
-        public MelrezaPropertyPageView(PropertyPages.IPageViewSite pageView)
-          : base(pageView)
+        public MelrezaPropertyPageView(PropertyPages.IPageViewSite pageViewSite)
+          : base(pageViewSite)
         {
             if (string.IsNullOrEmpty(this.Name))
                 this.InitializeComponent();
@@ -100,13 +100,13 @@ namespace Melreza.WebStore.Extensibility.Project
 
         private async void pbReloadSellerStatus_Click(object sender, EventArgs e)
         {
-            Guid? nullable = (Guid?)this.cbxSellerId.SelectedValue;
-            if (nullable.HasValue)
+            Guid? selectedSellerId = (Guid?)this.cbxSellerId.SelectedValue;
+            if (selectedSellerId.HasValue)
             {
                 try
                 {
                     this.cbxSellerId.SelectedIndexChanged -= new EventHandler(this.cbxSellerId_SelectedIndexChanged);
-                    await this.RefreshSellersAsync(nullable.Value);
+                    await this.RefreshSellersAsync(selectedSellerId.Value);
                 }
                 finally
                 {
@@ -119,13 +119,13 @@ namespace Melreza.WebStore.Extensibility.Project
 
         private async void btnReloadSeller_Click(object sender, EventArgs e)
         {
-            Guid? nullable = (Guid?)this.cbxSellerId.SelectedValue;
-            if (nullable.HasValue)
+            Guid? selectedSellerId = (Guid?)this.cbxSellerId.SelectedValue;
+            if (selectedSellerId.HasValue)
             {
                 try
                 {
                     this.cbxSellerId.SelectedIndexChanged -= new EventHandler(this.cbxSellerId_SelectedIndexChanged);
-                    await this.RefreshSellersAsync(nullable.Value);
+                    await this.RefreshSellersAsync(selectedSellerId.Value);
                 }
                 finally
                 {
@@ -149,14 +149,14 @@ namespace Melreza.WebStore.Extensibility.Project
                 return;
             int selectionStart = this.tbxDeployTimeout.SelectionStart;
             int textLength = this.tbxDeployTimeout.TextLength;
-            char ch = this.tbxDeployTimeout.SelectionStart > 0 ? this.tbxDeployTimeout.Text[selectionStart - 1] : char.MinValue;
+            char charBeforeSelection = this.tbxDeployTimeout.SelectionStart > 0 ? this.tbxDeployTimeout.Text[selectionStart - 1] : char.MinValue;
             this.tbxDeployTimeout.Text = deployTimeout.ToString("N0");
             this.tbxDeployTimeout.Modified = true;
             if (selectionStart == textLength)
                 this.tbxDeployTimeout.SelectionStart = this.tbxDeployTimeout.TextLength;
             else if (textLength != this.tbxDeployTimeout.TextLength)
             {
-                if ((this.tbxDeployTimeout.SelectionStart > 0 ? this.tbxDeployTimeout.Text[selectionStart - 1] : char.MinValue) != ch)
+                if ((this.tbxDeployTimeout.SelectionStart > 0 ? this.tbxDeployTimeout.Text[selectionStart - 1] : char.MinValue) != charBeforeSelection)
                 {
                     if (textLength < this.tbxDeployTimeout.TextLength)
                         this.tbxDeployTimeout.SelectionStart = selectionStart + 1;
@@ -191,8 +191,8 @@ namespace Melreza.WebStore.Extensibility.Project
         {
             if (control == this.cbxSellerId)
             {
-                Guid? nullable = (Guid?)this.cbxSellerId.SelectedValue;
-                return !nullable.HasValue ? string.Empty : nullable.Value.ToString("B");
+                Guid? selectedSellerId = (Guid?)this.cbxSellerId.SelectedValue;
+                return !selectedSellerId.HasValue ? string.Empty : selectedSellerId.Value.ToString("B");
             }
             if (control == this.tbxDeployTimeout)
             {
@@ -248,14 +248,14 @@ namespace Melreza.WebStore.Extensibility.Project
                 if (!string.IsNullOrEmpty(value) && Uri.IsWellFormedUriString(value, UriKind.Absolute))
                 {
                     Uri uri = new Uri(value);
-                    Seller[] sellersAsync;
+                    Seller[] sellers;
                     using (WebStoreContext context = new WebStoreContext(new WebStoreContextSettings(uri)))
                     {
                         await ((WebStoreContext<ICatalogServiceClient>)context).HeartBeatClient.PingAsync();
-                        sellersAsync = await ((WebStoreContext<ICatalogServiceClient>)context).AdministrationClient.GetSellersAsync();
+                        sellers = await ((WebStoreContext<ICatalogServiceClient>)context).AdministrationClient.GetSellersAsync();
                         this.cbxSellerId.DisplayMember = (((Expression<Func<Seller, string>>)(s => s.Code)).Body as MemberExpression).Member.Name;
                         this.cbxSellerId.ValueMember = (((Expression<Func<Seller, Guid>>)(s => s.SellerId)).Body as MemberExpression).Member.Name;
-                        this.cbxSellerId.DataSource = sellersAsync;
+                        this.cbxSellerId.DataSource = sellers;
                         this.cbxSellerId.Enabled = true;
                     }
                     this.pbServicesPathValidity.Image = Resources.Tick;

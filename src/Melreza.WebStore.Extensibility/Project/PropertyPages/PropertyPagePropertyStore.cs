@@ -43,10 +43,10 @@ namespace Melreza.WebStore.Extensibility.Project.PropertyPages
 
         public string PropertyValue(string propertyName)
         {
-            string str = null;
+            string propertyValue = null;
             if (this._propertyPageProjectConfiguration != null)
-                str = this._propertyPageProjectConfiguration[propertyName];
-            return str;
+                propertyValue = this._propertyPageProjectConfiguration[propertyName];
+            return propertyValue;
         }
 
         public void Dispose()

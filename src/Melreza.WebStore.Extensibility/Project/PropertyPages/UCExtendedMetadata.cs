@@ -193,14 +193,14 @@ namespace Melreza.WebStore.Extensibility.Project.PropertyPages
 		{
 			if (!string.IsNullOrEmpty(propertyValue))
 			{
-				var meDataContractSerializer = new DataContractSerializer(typeof(ExtendedMetadata));
+				var serializer = new DataContractSerializer(typeof(ExtendedMetadata));
 				using (var ms = new MemoryStream())
 				{
 					XElement xElement = XElement.Parse(propertyValue);
 					xElement.Save(ms);
 					ms.Flush();
 					ms.Seek(0, SeekOrigin.Begin);
-					this._extendedMetadata = (ExtendedMetadata)meDataContractSerializer.ReadObject(ms);
+					this._extendedMetadata = (ExtendedMetadata)serializer.ReadObject(ms);
 				}
 			}
 			else
@@ -212,7 +212,7 @@ namespace Melreza.WebStore.Extensibility.Project.PropertyPages
 			var dataContractAttribute =
 				(DataContractAttribute)typeof(ExtendedMetadata).GetCustomAttributes(
 					typeof(DataContractAttribute), true).Single();
-			var meDataContractSerializer = new DataContractSerializer(typeof(ExtendedMetadata));
+			var serializer = new DataContractSerializer(typeof(ExtendedMetadata));
 			using (var ms = new MemoryStream())
 			{
 				var xmlWriterSettings = new XmlWriterSettings {
@@ -224,11 +224,11 @@ namespace Melreza.WebStore.Extensibility.Project.PropertyPages
 					xmlWriter.WriteStartElement("root");
 
 					xmlWriter.WriteAttributeString("xmlns", "x", null, dataContractAttribute.Namespace);
-					meDataContractSerializer.WriteStartObject(xmlWriter, this._extendedMetadata);
+					serializer.WriteStartObject(xmlWriter, this._extendedMetadata);
 					xmlWriter.WriteAttributeString("xmlns", "x", null,
 						dataContractAttribute.Namespace);
-					meDataContractSerializer.WriteObjectContent(xmlWriter, this._extendedMetadata);
-					meDataContractSerializer.WriteEndObject(xmlWriter);
+					serializer.WriteObjectContent(xmlWriter, this._extendedMetadata);
+					serializer.WriteEndObject(xmlWriter);
 
 					xmlWriter.WriteEndElement();
 				}

@@ -230,24 +230,24 @@ namespace Melreza.WebStore.Extensibility
             }
             return VSConstants.S_OK;
         }
-        private bool IsPossibleAssemblyMatch(string targetPath)
+        private bool IsPossibleAssemblyMatch(string modulePath)
         {
-            if (!System.IO.File.Exists(targetPath))
+            if (!System.IO.File.Exists(modulePath))
             {
                 return false;
             }
-            return System.Text.RegularExpressions.Regex.IsMatch(System.IO.Path.GetFileNameWithoutExtension(targetPath), "^[0-9a-f]{40}$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            return System.Text.RegularExpressions.Regex.IsMatch(System.IO.Path.GetFileNameWithoutExtension(modulePath), "^[0-9a-f]{40}$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         }
 
-        private string GetAssemblyHash(string targetPath)
+        private string GetAssemblyHash(string assemblyPath)
         {
-            if (!System.IO.File.Exists(targetPath))
+            if (!System.IO.File.Exists(assemblyPath))
             {
                 return string.Empty;
             }
             using (var sha1 = System.Security.Cryptography.SHA1.Create())
             {
-                return string.Concat(sha1.ComputeHash(System.IO.File.ReadAllBytes(targetPath)).Select(b => b.ToString("X2")).ToArray());
+                return string.Concat(sha1.ComputeHash(System.IO.File.ReadAllBytes(assemblyPath)).Select(b => b.ToString("X2")).ToArray());
             }
 
         }
